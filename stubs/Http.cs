@@ -1,0 +1,25 @@
+// Stand-in for the SDK's HTTP types: a response, and the facade that stands for a failed request.
+using System;
+using System.Net.Http;
+
+namespace HP.Jarvis.Http
+{
+    public interface IHttpResponseMessage
+    {
+        bool IsSuccessStatusCode { get; }
+        HttpContent Content { get; }
+    }
+
+    /// <summary>
+    /// A response for a request that failed with an exception: never a success, no content.
+    /// </summary>
+    public class HPHttpResponseMessageFacade : IHttpResponseMessage
+    {
+        public HPHttpResponseMessageFacade(Exception exception)
+        {
+        }
+
+        public bool IsSuccessStatusCode => false;
+        public HttpContent Content => null;
+    }
+}
