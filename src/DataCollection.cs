@@ -155,7 +155,8 @@ namespace CDMTelemetry
         public int AppLaunchEventDataCount => _appLaunchEventData.Count();
 
         /// <summary>
-        /// Templates are shared, changeable objects that ClickEventAction edits in place.
+        /// Templates for each click event; ClickEventAction edits a copy, so the templates stay
+        /// as they are.
         /// </summary>
         private readonly Dictionary<ClickEvent, SimpleUiEvent> _clickEventDataMap = new Dictionary<ClickEvent, SimpleUiEvent>
         {
@@ -886,9 +887,8 @@ namespace CDMTelemetry
                 if (_clickEventDataMap.ContainsKey(clickEvent))
                 {
                     string actionAuxParameters = "";
-                    // The shared template from the map is changed in place, so ScreenMode,
-                    // ControlName and ControlDetail set here carry over into later clicks on the
-                    // same event.
+                    // A copy of the template from the map (SimpleUiEvent is a struct), so
+                    // ScreenMode, ControlName and ControlDetail set here stay with this click.
                     SimpleUiEvent uiInfo = _clickEventDataMap[clickEvent];
                     // A PaaS card sets the mode to "Paas"; an order passed below replaces it with
                     // the stage.

@@ -2,9 +2,10 @@ namespace CDMTelemetry
 {
     /// <summary>
     /// The fields of one simpleUi event, as kept in the click and screen templates. The templates
-    /// give no action parameters; ClickEventAction works those out for each click.
+    /// give no action parameters; ClickEventAction works those out for each click. A struct, so
+    /// each lookup of a template gives its own copy.
     /// </summary>
-    public class SimpleUiEvent
+    public struct SimpleUiEvent
     {
         public SimpleUiEvent(string action, string screenName, string activity, string screenPath, string screenMode, string controlName, string controlDetail, string actionAuxParameters)
         {

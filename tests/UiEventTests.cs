@@ -23,6 +23,16 @@ namespace CDMTelemetry.Tests
         }
 
         [Fact]
+        public void SecondClickOfAnEvent_SendsTheTemplatesOwnValues()
+        {
+            Collector.ClickEventAction(ClickEvent.PaasCard, CardType.Paas, new PaaSObject { Stage = PaaSObjectStage.ORDER_SHIPPED });
+
+            Collector.ClickEventAction(ClickEvent.PaasCard);
+
+            Assert.Equal("OrderPlaced", Detail(Published[1])["screenMode"]);
+        }
+
+        [Fact]
         public void ODErrorClick_SendsTheErrorAndStoresTheSessionAsCorrelationId()
         {
             var error = JObject.Parse("{\"reason\":\"E42\",\"fwVersion\":\"1.2\",\"appSessionId\":\"session-7\"}");
