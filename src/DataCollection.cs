@@ -1248,12 +1248,13 @@ namespace CDMTelemetry
                     eventDetails.Version = GetTelemetrySchemasVersion(category);
                     valveEventArray.Add(CreateCDMTelemetryEventDetails(eventDetails, category));
                 }
-                // The payload is built but never published; this method only logs it.
+                // All the events go out in one payload, as in the other Send methods.
                 Dictionary<Object, Object> eventData = new EventData
                 {
                     {"valveControllerMetadata", _valveControllerMetaData?.ToDictionary()},
                     {"events", valveEventArray}
                 };
+                Publisher?.Publish(JarvisDataCollectionEventName.CdmEvent, eventData);
                 _logHelper?.LogInfo(InfoLogLevel, () => $"SendCDMTelemetryEventDetails values:{eventDetails}");
             }
             catch (Exception e)
