@@ -1697,9 +1697,9 @@ namespace CDMTelemetry
                 j++;
 
                 List<EventNotification> notificationList = new List<EventNotification> { eventNotification };
-                // The lambda runs only if the logger evaluates it, so succeeded is set only when
-                // error logging actually calls it. With a null _logHelper nothing is ever
-                // published.
+                // Only a notification with at least one filtered event is published; the log
+                // lists the events that have no filter.
+                bool hasFilteredEvent = eventNotification.Events.Any(evt => evt.Filter != null);
                 _logHelper?.LogError(() =>
                 {
                     StringBuilder sb = new StringBuilder();
@@ -1709,12 +1709,6 @@ namespace CDMTelemetry
                         {
                             sb.Append(
                                 $"no filter found for {evt.EventCategory} {evt.SequenceNumber}" + Environment.NewLine);
-                        }
-                        else
-                        {
-                            // succeeded is never reset between notifications, so once any event
-                            // has a filter, every later notification is also published.
-                            succeeded = true;
                         }
                     }
 
@@ -1729,8 +1723,9 @@ namespace CDMTelemetry
                     return returnVal;
                 });
 
-                if (succeeded)
+                if (hasFilteredEvent)
                 {
+                    succeeded = true;
                     // Example: subscription "abc" as the third notification gives "ev_abc_3". The
                     // 1-based counter keeps identifiers unique inside one call.
                     string trackingIdentifier = $"ev_{eventNotification.SubscriptionId}_{j}";

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using HP.Jarvis.DeviceSvcs;
+using HP.Jarvis.DeviceSvcs.CdmBaseTypes;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -94,6 +95,21 @@ namespace CDMTelemetry.Tests
             await Collector.FetchFilters(NewPrinter("printer-c"), json => fetched = json, null);
 
             Assert.Null(fetched);
+        }
+
+        [Fact]
+        public async Task PrebuiltNotifications_WithoutLogger_PublishOnlyThoseWithAFilteredEvent()
+        {
+            Collector.Initialize(AppId, "ingress-id", "valve-id", "desktop", "app", null, "Tests");
+            var notifications = new List<EventNotification>
+            {
+                new EventNotification { SubscriptionId = "abc", Events = new List<Event> { new Event { Filter = "{}" }, new Event() } },
+                new EventNotification { SubscriptionId = "def", Events = new List<Event> { new Event() } }
+            };
+
+            Assert.True(await Collector.PublishPrebuiltCdmNotifications(NewPrinter("printer-d"), notifications));
+
+            Assert.Equal("ev_abc_1", Assert.Single(Published)["trackingIdentifier"]);
         }
     }
 }
