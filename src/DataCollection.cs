@@ -658,12 +658,12 @@ namespace CDMTelemetry
             // that subscribers are bound to.
             Publisher = Publisher ?? Publisher.Create("FenleVia");
             _ingressClientId = ingressClientId;
+            _developerSettings = devSettings;
             _stack = GetStack();
 
             _valveClientId = valveClientId;
             _assetUnit = assetUnit;
             _assetType = assetType;
-            _developerSettings = devSettings;
             _logHelper = logHelper;
             // The default Guid, which is all zeros, is treated as no app id; the valve metadata
             // and initialized state are then left unset, and the app-launch events stay queued.

@@ -48,10 +48,12 @@ namespace CDMTelemetry.Tests
             Assert.Contains(log.Errors, e => e.Contains("all zeros"));
         }
 
-        [Fact]
-        public void ServiceConfiguration_CarriesBothClientIdsAndTheServerStack()
+        [Theory]
+        [InlineData(stackTypes.stage, Configuration.Stack.STAGE)]
+        [InlineData(stackTypes.dev, Configuration.Stack.PERFDEV)]
+        public void ServiceConfiguration_CarriesBothClientIdsAndTheStack(stackTypes server, Configuration.Stack stack)
         {
-            CommonConventionsPerServer.Singleton.UseServer = stackTypes.stage;
+            CommonConventionsPerServer.Singleton.UseServer = server;
             try
             {
                 new DataCollection().Initialize(AppId, "ingress-id", "valve-id", "desktop", "app", new FeatureSettings("UseBranotroDevStack"), "Tests");
@@ -60,8 +62,8 @@ namespace CDMTelemetry.Tests
 
                 Assert.Equal("ingress-id", configuration.dataIngress.clientId);
                 Assert.Equal("valve-id", configuration.valve.clientId);
-                Assert.Equal(Configuration.Stack.STAGE, configuration.dataIngress.stack);
-                Assert.Equal(Configuration.Stack.STAGE, configuration.valve.stack);
+                Assert.Equal(stack, configuration.dataIngress.stack);
+                Assert.Equal(stack, configuration.valve.stack);
             }
             finally
             {
