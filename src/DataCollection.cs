@@ -1871,9 +1871,8 @@ namespace CDMTelemetry
                                 () =>
                                     $"verr : {verr.ToJson(false)}  data:{verr.Data} errType:{verr.ErrorType} reason:{verr.Reason}",
                                 exp);
-                            // Every failure uses the same key "ErrorDataValve", so two failures in
-                            // one batch make ToDictionary throw on the duplicate key, and two
-                            // successes with the same key do the same.
+                            // Every failure uses the same key "ErrorDataValve"; below, only the
+                            // first entry for each key is kept.
                             return new KeyValuePair<string, string>("ErrorDataValve", verr.ToJson(false));
                         }
                         else
@@ -1884,6 +1883,7 @@ namespace CDMTelemetry
                     }
                 })
                 .Where(r => r.Value != null)
+                .GroupBy(kv => kv.Key).Select(g => g.First())
                 .ToDictionary(kv => kv.Key, kv => kv.Value);
             return mapped;
         }

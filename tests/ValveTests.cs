@@ -13,15 +13,15 @@ namespace CDMTelemetry.Tests
             new DeviceDataContract { Uuid = uuid, CountryAndRegionName = "US", ProductNumber = "P123", FirmwareVersion = "1.0" };
 
         [Fact]
-        public async Task FilterCDMTrees_AnswersPassedTreesByGun_AndARefusedOneAsError()
+        public async Task FilterCDMTrees_AnswersPassedTreesByGun_AndOneErrorForRefusedOnes()
         {
-            var trees = new Dictionary<string, string> { { "gun.identity", "{\"serial\":\"CN1\"}" }, { "gun.status", " " } };
+            var trees = new Dictionary<string, string> { { "gun.identity", "{\"serial\":\"CN1\"}" }, { "gun.status", " " }, { "gun.alerts", "" } };
 
             var filtered = await Collector.FilterCDMTrees(trees, "device-1");
 
             Assert.Equal(2, filtered.Count);
             Assert.Equal("{\"serial\":\"CN1\"}", filtered["gun.identity"]);
-            Assert.Equal("EmptyTree", (string)JObject.Parse(filtered["ErrorDataValve"])["errorType"]);
+            Assert.Equal("The tree gun.status is blank", (string)JObject.Parse(filtered["ErrorDataValve"])["reason"]);
         }
 
         [Fact]
