@@ -1348,9 +1348,9 @@ namespace CDMTelemetry
         
         public async Task<Dictionary<string, string>> FilterCDMTrees(Dictionary<string, string> cdmObjects, string deviceId)
         {
-            // Starts at 0 with a maximum of 1, so the wait below blocks until the callback
-            // releases it once.
-            SemaphoreSlim filterCdmDone = new SemaphoreSlim(0, 1);
+            // Starts at 0, so the wait below blocks until the callback releases it once; a maximum
+            // of 2 leaves room for the release in finally as well.
+            SemaphoreSlim filterCdmDone = new SemaphoreSlim(0, 2);
             Dictionary<string, string> result = new Dictionary<string, string>();
             try
             {
@@ -1381,9 +1381,8 @@ namespace CDMTelemetry
             }
             finally
             {
-                // This release runs even after the callback has already released once; with a
-                // maximum count of 1 a second Release throws SemaphoreFullException, and because
-                // it is in finally that exception escapes the method.
+                // This release runs whether or not the callback has released; the maximum of 2
+                // lets a callback that arrives after the timeout still release without throwing.
                 filterCdmDone.Release();
             }
             return result;
@@ -1391,7 +1390,7 @@ namespace CDMTelemetry
 
         public async Task<Dictionary<string, string>> FilterLEDMTrees(Dictionary<string, string> ledmObjects, string deviceId)
         {
-            SemaphoreSlim filterDone = new SemaphoreSlim(0, 1);
+            SemaphoreSlim filterDone = new SemaphoreSlim(0, 2);
             Dictionary<string, string> result = new Dictionary<string, string>();
             try
             {
@@ -1418,8 +1417,8 @@ namespace CDMTelemetry
             }
             finally
             {
-                // Releases a second time after the callback's release; the count is capped at 1,
-                // so this can throw from finally.
+                // Releases once more besides the callback's release; the maximum of 2 leaves
+                // room for both.
                 filterDone.Release();
             }
             return result;
@@ -1455,7 +1454,7 @@ namespace CDMTelemetry
             {
                 metadata = _valveControllerMetaData;
             }
-            SemaphoreSlim filterDone = new SemaphoreSlim(0, 1);
+            SemaphoreSlim filterDone = new SemaphoreSlim(0, 2);
             Dictionary<string, string> result = new Dictionary<string, string>();
             try
             {
@@ -1500,8 +1499,7 @@ namespace CDMTelemetry
             }
             finally
             {
-                // Same double release as the other filter methods; a maximum count of 1 makes the
-                // second Release throw.
+                // Same double release as the other filter methods, within the maximum of 2.
                 filterDone.Release();
             }
             return result;
@@ -1548,10 +1546,7 @@ namespace CDMTelemetry
                         if(success.GetType() == typeof(ControlledData.ResultType<object>.Success))
                         {
                             var val = ((ControlledData.ResultType<object>)(ControlledData.ResultType<object>.Success)success).GetSuccessValue();
-                            // GetType() gives the concrete runtime type and never equals an
-                            // interface type, so this check, and the one on success below, can
-                            // only match through the string branches.
-                            if(val.GetType() == typeof(IHttpResponseMessage))
+                            if(val is IHttpResponseMessage)
                             {
                                 resp = (IHttpResponseMessage)val;
                             }
@@ -1561,7 +1556,7 @@ namespace CDMTelemetry
                                 _logHelper?.LogInfo(DetailLogLevel, () => $"GetPrinterFilters jsonData:{val}");
                             }
                         }
-                        else if(success.GetType() == typeof(IHttpResponseMessage))
+                        else if(success is IHttpResponseMessage)
                         {
                             resp = (IHttpResponseMessage)success;
                             _logHelper?.LogInfo(DetailLogLevel, () => $"GetPrinterFilters resp:{resp}");

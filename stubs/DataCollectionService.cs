@@ -1,10 +1,13 @@
 // Stand-in for the SDK's data collection service and its data valve. A tree that is not blank
 // passes the valve unchanged; a blank one is refused. A registered printer's filter JSON is kept
-// until the cache is invalidated. Each callback has run when the returned Task completes.
+// until the cache is invalidated, and is fetched as the content of an HTTP response. Each
+// callback has run when the returned Task completes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
+using HP.Jarvis.Http;
 using Newtonsoft.Json;
 using HP.Jarvis.DataCollection.platforms.shared.DataCollectionService.DataValve;
 
@@ -147,7 +150,7 @@ namespace HP.Jarvis.DataCollection.DataCollectionService
                 _printerFilters.TryGetValue(uuid ?? "", out filters);
             }
             await callback(filters != null
-                ? new ControlledData.ResultType<object>.Success(filters)
+                ? new ControlledData.ResultType<object>.Success(new HPHttpResponseMessage(new HttpResponseMessage { Content = new StringContent(filters) }))
                 : new ControlledData.ResultType<object>.Failure(new KeyNotFoundException($"No filters registered for printer {uuid}")));
         }
 

@@ -1,4 +1,5 @@
-// Stand-in for the SDK's HTTP types: a response, and the facade that stands for a failed request.
+// Stand-in for the SDK's HTTP types: a response, a received response, and the facade that stands
+// for a failed request.
 using System;
 using System.Net.Http;
 
@@ -8,6 +9,22 @@ namespace HP.Jarvis.Http
     {
         bool IsSuccessStatusCode { get; }
         HttpContent Content { get; }
+    }
+
+    /// <summary>
+    /// A response that was received: its status and content are the message's own.
+    /// </summary>
+    public class HPHttpResponseMessage : IHttpResponseMessage
+    {
+        private readonly HttpResponseMessage _message;
+
+        public HPHttpResponseMessage(HttpResponseMessage message)
+        {
+            _message = message;
+        }
+
+        public bool IsSuccessStatusCode => _message.IsSuccessStatusCode;
+        public HttpContent Content => _message.Content;
     }
 
     /// <summary>
