@@ -1305,11 +1305,10 @@ namespace CDMTelemetry
         {
             get
             {
-                Configuration config = _configuration;
                 // The configuration is built lazily and stays cached once it has an ingress client
                 // id. Until both client ids are set, this returns the old value, which may be
                 // null.
-                if (string.IsNullOrEmpty(config?.dataIngress.clientId))
+                if (string.IsNullOrEmpty(_configuration?.dataIngress.clientId))
                 {
                     // Recomputes the stack when Initialize has not yet set the ingress id, since
                     // the developer settings may have changed since construction.
@@ -1545,7 +1544,7 @@ namespace CDMTelemetry
                         succeeded = true;
                         if(success.GetType() == typeof(ControlledData.ResultType<object>.Success))
                         {
-                            var val = ((ControlledData.ResultType<object>)(ControlledData.ResultType<object>.Success)success).GetSuccessValue();
+                            var val = ((ControlledData.ResultType<object>.Success)success).GetSuccessValue();
                             if(val is IHttpResponseMessage)
                             {
                                 resp = (IHttpResponseMessage)val;
@@ -1684,9 +1683,6 @@ namespace CDMTelemetry
             
             bool succeeded = false;
             int j = 0;
-            // The format uses hh, a 12-hour clock, with no AM/PM marker; the value is not used
-            // below.
-            string time = DateTime.UtcNow.ToString("yyyy-MM-ddThh:mm:ss.fffZ");
             foreach(var eventNotification in eventNotifications)
             {
                 j++;
