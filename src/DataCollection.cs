@@ -533,7 +533,7 @@ namespace CDMTelemetry
                     null)
             }
         };
-        private readonly Dictionary<CDMTelemetryEventCategory, string> _simpleUIschemasDataMap = new Dictionary<CDMTelemetryEventCategory, string>
+        private readonly Dictionary<CDMTelemetryEventCategory, string> _telemetrySchemasMap = new Dictionary<CDMTelemetryEventCategory, string>
         {
             {
                 CDMTelemetryEventCategory.simpleUi,
@@ -584,7 +584,7 @@ namespace CDMTelemetry
         /// The version is written into each detail object before it is sent; a category missing
         /// here cannot be sent through SendCDMTelemetryEventDetails.
         /// </summary>
-        private readonly Dictionary<CDMTelemetryEventCategory, string> _simpleUIschemasVersionMap = new Dictionary<CDMTelemetryEventCategory, string>
+        private readonly Dictionary<CDMTelemetryEventCategory, string> _telemetrySchemasVersionMap = new Dictionary<CDMTelemetryEventCategory, string>
         {
             {
                 CDMTelemetryEventCategory.scanAcquireTask,
@@ -1235,12 +1235,12 @@ namespace CDMTelemetry
                 // must have a settable Version property.
                 if (eventDetails is IEnumerable && eventDetails is IList)
                 {
-                    foreach (dynamic schemaObjects in eventDetails)
+                    foreach (dynamic schemaObject in eventDetails)
                     {
                         // Categories that are not in the version map, such as simpleUi, throw
                         // here, and the catch only logs the error.
-                        schemaObjects.Version = GetTelemetrySchemasVersion(category);
-                        valveEventArray.Add(CreateCDMTelemetryEventDetails(schemaObjects, category));
+                        schemaObject.Version = GetTelemetrySchemasVersion(category);
+                        valveEventArray.Add(CreateCDMTelemetryEventDetails(schemaObject, category));
                     }
                 }
                 else
@@ -1267,13 +1267,13 @@ namespace CDMTelemetry
             }
         }
         
-        private Dictionary<Object, Object> CreateCDMTelemetryEventDetails(dynamic schemaObjects, CDMTelemetryEventCategory eventCategory)
+        private Dictionary<Object, Object> CreateCDMTelemetryEventDetails(dynamic schemaObject, CDMTelemetryEventCategory eventCategory)
         {
             Dictionary<Object, Object> eventDetail = new Dictionary<Object, Object>();
-            foreach (System.Reflection.PropertyInfo variable in schemaObjects.GetType().GetProperties())
+            foreach (System.Reflection.PropertyInfo property in schemaObject.GetType().GetProperties())
             {
-                object value = variable.GetValue(schemaObjects, null);
-                if (variable.PropertyType.IsEnum)
+                object value = property.GetValue(schemaObject, null);
+                if (property.PropertyType.IsEnum)
                 {
                     // A null enum value throws here; the per-category version string is
                     // lower-cased the same way.
@@ -1284,11 +1284,11 @@ namespace CDMTelemetry
                 // Example: a property Status set to Done becomes "status": "done".
                 if (value is string)
                 {
-                    eventDetail[variable.Name.FirstCharToLower()] = value.ToString().ToLower();
+                    eventDetail[property.Name.FirstCharToLower()] = value.ToString().ToLower();
                 }
                 else
                 {
-                    eventDetail[variable.Name.FirstCharToLower()] = value;
+                    eventDetail[property.Name.FirstCharToLower()] = value;
                 }
             }
             var valveEvent = new DataValveCDMEvent(
@@ -1899,9 +1899,9 @@ namespace CDMTelemetry
        {
            // simpleUi has a schema here but no entry in the version map; the two maps do not cover
            // the same categories.
-           if(_simpleUIschemasDataMap.ContainsKey(key))
+           if(_telemetrySchemasMap.ContainsKey(key))
            {
-               return _simpleUIschemasDataMap[key];
+               return _telemetrySchemasMap[key];
            }
            throw new ArgumentException("Schema not found.");
        }
@@ -1913,9 +1913,9 @@ namespace CDMTelemetry
        /// <returns>schemas version in the form of string</returns>
        private string GetTelemetrySchemasVersion(CDMTelemetryEventCategory key)
        {
-           if(_simpleUIschemasVersionMap.ContainsKey(key))
+           if(_telemetrySchemasVersionMap.ContainsKey(key))
            {
-               return _simpleUIschemasVersionMap[key];
+               return _telemetrySchemasVersionMap[key];
            }
            throw new ArgumentException("Schema not found.");
        }
