@@ -27,7 +27,7 @@ namespace CDMTelemetry
     public class DataCollection : IDataCollectionServiceConfigurationProvider,IDeviceDataValveClient
     {
         /// <summary>
-        /// This private enum is not used in the code shown.
+        /// This private enum is not used.
         /// </summary>
         private enum SimpleUiEventCategory
         {
@@ -1834,7 +1834,7 @@ namespace CDMTelemetry
                 {
                     _logHelper?.LogInfo(InfoLogLevel, () => $"result has value {r}");
 
-                    // The tests use the concrete object types rather than T; a Success whose T is
+                    // The checks use the concrete object types rather than T; a Success whose T is
                     // none of these three goes to the error branch.
                     if (r is ControlledData.ResultType<CDMObject>.Success)
                     {
@@ -1891,7 +1891,7 @@ namespace CDMTelemetry
         }
 
         /// <summary>
-       /// Gettes the schemas for the telemetry
+       /// Gets the schemas for the telemetry
        /// </summary>
        /// <param name="key"></param>
        /// <returns>schemas in the form of string</returns>
